@@ -1,0 +1,62 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace WelviVik.Core
+{
+    /// <summary>
+    /// Polls Path every second and raises Created for one file per pass. Handlers must move or
+    /// delete that file, or it is raised again on the next pass.
+    /// </summary>
+    public class FilePollingWatcher
+    {
+        public string Path { get; set; }
+        public event FileSystemEventHandler Created;
+        public event ErrorEventHandler Error;
+        private ManualResetEvent reset;
+        private CancellationTokenSource tc;
+        public void Start()
+        {
+            reset = new ManualResetEvent(false);
+            Task t = Task.Factory.StartNew(() =>
+            {
+                while (true)
+                {
+                    try
+                    {
+                        string[] files = Directory.GetFiles(Path);
+                        // Directory.GetFiles returns files in no guaranteed order, so which file
+                        // comes first is not defined.
+                        string file = files.FirstOrDefault();
+                        
+
+                        if (file != null)
+                        {
+                            Created(this, new FileSystemEventArgs(WatcherChangeTypes.Created, Path, new FileInfo(file).Name));
+                        }
+
+                    }
+                    catch (Exception ex)
+                    {
+                        // Errors such as a missing folder are reported, and polling goes on after
+                        // the sleep.
+                        Error(this, new ErrorEventArgs(ex));
+                    }
+                    Thread.Sleep(1000);
+                }
+            });
+        }
+
+        public void Pause()
+        {
+            reset.WaitOne();
+        }
+
+        public void Resume()
+        {
+            reset.Set();
+        }
+    }
+}
