@@ -56,10 +56,10 @@ namespace WelviVik.Components
                 {
                     // A printer is identified by ip plus port; a second entry with both equal is
                     // ignored.
-                    if (PrintersVM.FirstOrDefault(vm => (string)vm.PrinterConfig.ip == (string)dynamic.ip
-                         && (int)vm.PrinterConfig.port == (int)dynamic.port) == null)
+                    if (PrintersVM.FirstOrDefault(vm => (string)((dynamic)vm.PrinterConfig).ip == (string)dynamic.ip
+                         && (int)((dynamic)vm.PrinterConfig).port == (int)dynamic.port) == null)
                     {
-                        PrintersVM.Add(new PrinterViewModel(typeof(PrinterViewModel), dynamic, this));
+                        PrintersVM.Add(new PrinterViewModel(dynamic, this));
                     }
                 });
             }
