@@ -195,8 +195,8 @@ namespace WelviVik.Components
                 this.WaitReady(e.FullPath);
 
                 var fileInfo = new FileInfo(e.FullPath);
-                // The comparison is case-sensitive, so ".TXT" or ".CSV" files are not picked up.
-                if (fileInfo.Extension == ".txt" || fileInfo.Extension == ".csv")
+                // The comparison ignores case, so ".TXT" and ".CSV" files are picked up too.
+                if (fileInfo.Extension.ToLower() == ".txt" || fileInfo.Extension.ToLower() == ".csv")
                 {
                     string filePath = e.FullPath;
 
@@ -222,9 +222,8 @@ namespace WelviVik.Components
                 Directory.CreateDirectory("Queue");
 
             logger.Debug("Found file: " + filePath);
-            // Splits only on Environment.NewLine, so on Windows a file with bare "\n" endings
-            // becomes one line. Blank lines are dropped.
-            var lines = txt.Split(new[] { Environment.NewLine }, StringSplitOptions.None).Where(s => !string.IsNullOrEmpty(s)).ToArray();
+            // Splits on "\r\n" and on bare "\n" endings. Blank lines are dropped.
+            var lines = txt.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None).Where(s => !string.IsNullOrEmpty(s)).ToArray();
             // One queue is shared by all printers, so each line goes to only one of them.
             queue = new ConcurrentQueue<string>(lines);
             logger.Debug("Lines: " + lines.Count().ToString());

@@ -1,6 +1,7 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using NLog;
+using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Controls;
@@ -101,52 +102,61 @@ namespace WelviVik.Components
             // SendingRate is the poll rate per minute, e.g. 120 gives a 500 ms wait between polls;
             // zero throws.
             int delay = 60000 / AppConfiguration.Current.SendingRate;
-            // Blocks while a counter reset is in progress, so that data is not sent against a
-            // counter that is being cleared.
-            if (resetPrintEvent != null)
-                resetPrintEvent.WaitOne();
+            // A failure on the way, such as a dropped connection, is thrown as a PrinterException
+            // so that the caller puts the line back into the queue.
+            try
+            {
+                // Blocks while a counter reset is in progress, so that data is not sent against a
+                // counter that is being cleared.
+                if (resetPrintEvent != null)
+                    resetPrintEvent.WaitOne();
                         
-            // Waits until the printer reports it is ready before writing the next item.
-            printer.WaitForReady();
-            if (Count == 0)
-            {
-                printer.UpdateUserField(AppConfiguration.Current.Field, data);
+                // Waits until the printer reports it is ready before writing the next item.
+                printer.WaitForReady();
+                if (Count == 0)
+                {
+                    printer.UpdateUserField(AppConfiguration.Current.Field, data);
 
-                // Polls the counter until it exceeds Count; the caller blocks until that happens,
-                // with no timeout.
-                var t = Task.Factory.StartNew(() => {
-                    while (true)
-                    {
-                        int count = printer.GetPrintingCount();
-                        if (count > Count)
+                    // Polls the counter until it exceeds Count; the caller blocks until that happens,
+                    // with no timeout.
+                    var t = Task.Factory.StartNew(() => {
+                        while (true)
                         {
-                            logger.Debug("Detect count changed {0} ==> {1}", Count, count);
-                            Count = count;
-                            break;
+                            int count = printer.GetPrintingCount();
+                            if (count > Count)
+                            {
+                                logger.Debug("Detect count changed {0} ==> {1}", Count, count);
+                                Count = count;
+                                break;
+                            }
+                            Thread.Sleep(delay);
                         }
-                        Thread.Sleep(delay);
-                    }
-                });
-                t.Wait();
+                    });
+                    t.Wait();
+                }
+                else
+                {
+                    printer.UpdateUserField(AppConfiguration.Current.Field, data);
+
+                    var t = Task.Factory.StartNew(() => {
+                        while (true)
+                        {
+                            int count = printer.GetPrintingCount();
+                            if (count > Count)
+                            {
+                                logger.Debug("Detect count changed {0} ==> {1}", Count, count);
+                                Count = count;
+                                break;
+                            }
+                            Thread.Sleep(delay);
+                        }
+                    });
+                    t.Wait();
+                }
             }
-            else
+            catch (Exception ex)
             {
-                printer.UpdateUserField(AppConfiguration.Current.Field, data);
-
-                var t = Task.Factory.StartNew(() => {
-                    while (true)
-                    {
-                        int count = printer.GetPrintingCount();
-                        if (count > Count)
-                        {
-                            logger.Debug("Detect count changed {0} ==> {1}", Count, count);
-                            Count = count;
-                            break;
-                        }
-                        Thread.Sleep(delay);
-                    }
-                });
-                t.Wait();
+                throw new PrinterException("Cannot send data: " + ex.Message, ex);
             }
         }
         public ICommand ResetCount
