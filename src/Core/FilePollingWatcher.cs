@@ -7,8 +7,9 @@ using System.Threading.Tasks;
 namespace WelviVik.Core
 {
     /// <summary>
-    /// Polls Path every second and raises Created for one file per pass. Handlers must move or
-    /// delete that file, or it is raised again on the next pass.
+    /// Polls Path every second and raises Created for one file per pass, with no passes between
+    /// Pause and Resume. Handlers must move or delete that file, or it is raised again on the next
+    /// pass.
     /// </summary>
     public class FilePollingWatcher
     {
@@ -19,11 +20,14 @@ namespace WelviVik.Core
         private CancellationTokenSource tc;
         public void Start()
         {
-            reset = new ManualResetEvent(false);
+            // Set while polling runs; Pause resets it and Resume sets it again.
+            reset = new ManualResetEvent(true);
             Task t = Task.Factory.StartNew(() =>
             {
                 while (true)
                 {
+                    // A pass starts only while not paused.
+                    reset.WaitOne();
                     try
                     {
                         string[] files = Directory.GetFiles(Path);
@@ -51,7 +55,7 @@ namespace WelviVik.Core
 
         public void Pause()
         {
-            reset.WaitOne();
+            reset.Reset();
         }
 
         public void Resume()

@@ -7,7 +7,7 @@ using Xunit;
 namespace WelviVik.Tests
 {
     /// <summary>
-    /// Polling the input folder: Created, Error, and Pause until Resume.
+    /// Polling the input folder: Created, Error, and no files raised between Pause and Resume.
     /// </summary>
     public class FilePollingWatcherTests
     {
@@ -45,17 +45,23 @@ namespace WelviVik.Tests
         }
 
         [Fact]
-        public async Task PauseBlocksUntilResume()
+        public async Task PauseHoldsFilesBackUntilResume()
         {
-            FilePollingWatcher watcher = new FilePollingWatcher { Path = NewFolder() };
+            string folder = NewFolder();
+            TaskCompletionSource<string> created = new TaskCompletionSource<string>();
+            FilePollingWatcher watcher = new FilePollingWatcher { Path = folder };
+            watcher.Created += (sender, e) => created.TrySetResult(e.FullPath);
             watcher.Start();
 
-            Task paused = Task.Run(() => watcher.Pause());
+            // Pause returns at once; a pass already under way ends within its one-second sleep.
+            await Task.Factory.StartNew(() => watcher.Pause(), TaskCreationOptions.LongRunning).WaitAsync(TimeSpan.FromSeconds(5));
+            await Task.Delay(1500);
+            File.WriteAllText(Path.Combine(folder, "items.csv"), "A1");
+            await Task.Delay(1500);
+            Assert.False(created.Task.IsCompleted);
 
-            await Task.Delay(300);
-            Assert.False(paused.IsCompleted);
             watcher.Resume();
-            await paused.WaitAsync(TimeSpan.FromSeconds(5));
+            await created.Task.WaitAsync(TimeSpan.FromSeconds(5));
         }
     }
 }
