@@ -56,14 +56,17 @@ namespace WelviVik.Core
             resetEvent = new ManualResetEventSlim(false);
             Task.Factory.StartNew(() =>
             {
-                // Retries every 3 seconds until connected, and the listener gets OnConnecting on
-                // every attempt.
-                while (true)
+                // Retries every 3 seconds until connected or disconnected (ts is null only until
+                // the constructor calls LoopTTL), and the listener gets OnConnecting on every attempt.
+                while (ts == null || !ts.IsCancellationRequested)
                 {
                     try
                     {
                         ConnectionState = ConnectionState.Connecting;
                         _listener.OnConnecting(this);
+                        // The failed attempt's client, or the dropped one on a reconnect.
+                        if (_tcpClient != null)
+                            _tcpClient.Close();
                         _tcpClient = new TcpClient();
                         _tcpClient.Connect(host, port);
                         ConnectionState = ConnectionState.Connected;

@@ -94,6 +94,27 @@ namespace WelviVik.Tests
         }
 
         [Fact]
+        public void DisconnectStopsTheConnectRetries()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Listener listener = new Listener();
+
+            Printer printer = Printer.Connect("127.0.0.1", port, listener);
+            WaitUntil(() => listener.Count("connecting") >= 1, 10);
+            printer.Disconnect();
+            StubPrinter stub = new StubPrinter(port);
+            stub.Start();
+
+            // Longer than the 3-second pause between two attempts.
+            Thread.Sleep(4000);
+            Assert.Equal(0, listener.Count("connected"));
+            stub.Stop();
+        }
+
+        [Fact]
         public void KeepAliveReconnectsAfterTheConnectionDrops()
         {
             StubPrinter stub = new StubPrinter(0);
