@@ -258,7 +258,10 @@ namespace WelviVik.Components
         {
             logger.Debug("START send file: " + filePath);
 
-            foreach (var vm in PrintersVM)
+            // A copy, as the UI thread may add or remove printers between the staggered starts.
+            var printersVM = PrintersVM.ToList();
+            int senders = printersVM.Count;
+            foreach (var vm in printersVM)
             {
                 // One sender loop per printer, each taking lines from the shared queue.
                 Task.Factory.StartNew(new Action<object>((objVm =>
@@ -307,8 +310,10 @@ namespace WelviVik.Components
                         Thread.Sleep(delay);
                     }
                     logger.Debug("END send file: " + filePath);
-                    // Every sender loop runs this on exit, so the watcher is resumed and the job
-                    // reset once for each printer.
+                    // Only the last sender loop to exit resumes the watcher and resets the job, so
+                    // the others can still put back and retry their lines.
+                    if (Interlocked.Decrement(ref senders) > 0)
+                        return;
                     watcher.Resume();
 
                     Job.Busy = false;
@@ -326,8 +331,8 @@ namespace WelviVik.Components
 
         public void WaitReady(string fileName)
         {
-            // Has no timeout: a file that never becomes accessible blocks the watcher callback for
-            // good.
+            // Has no timeout: a file that stays but never becomes accessible blocks the watcher
+            // callback for good.
             while (true)
             {
                 try
@@ -344,6 +349,9 @@ namespace WelviVik.Components
                 catch (FileNotFoundException exFnf)
                 {
                     Trace.WriteLine(string.Format("Output file {0} not yet ready ({1})", fileName, exFnf.Message));
+                    // A file deleted since it was seen never becomes ready; the caller's extension
+                    // filter and read deal with it.
+                    return;
                 }
                 catch (IOException exIo)
                 {
@@ -372,8 +380,16 @@ namespace WelviVik.Components
                     if (result == true)
                     {
                         var info = new FileInfo(dialog.FileName);
-                        // Throws if a file with the same name is already in the input folder.
-                        File.Copy(info.FullName, Path.Combine(AppConfiguration.Current.InputFolder, info.Name));
+                        // Fails, and is logged, if a file with the same name is already in the
+                        // input folder, as while a job holds the watcher back.
+                        try
+                        {
+                            File.Copy(info.FullName, Path.Combine(AppConfiguration.Current.InputFolder, info.Name));
+                        }
+                        catch (Exception ex)
+                        {
+                            logger.Error(ex, ex.Message);
+                        }
                     }
                 });
             }
