@@ -21,7 +21,8 @@ namespace WelviVik.Components
         private Printer printer;
         private IPrinterViewModelCallback callback;
         private string serialNumber;
-        private ManualResetEvent resetPrintEvent;
+        // One gate for the view model's life, open except while ResetCount runs.
+        private ManualResetEvent resetPrintEvent = new ManualResetEvent(true);
 
         public string SerialNumber
         {
@@ -164,14 +165,21 @@ namespace WelviVik.Components
             get
             {
                 // The gate is closed while the counter is reset and re-read and the message is
-                // selected again, then reopened.
+                // selected again, then reopened, also when one of these fails.
                 return new RelayCommand(() => 
                 {
                     //begin reset
-                    resetPrintEvent = new ManualResetEvent(false);
-                    printer.ResetPrintingCount();
-                    Count = printer.GetPrintingCount();
-                    printer.SelectMessage(AppConfiguration.Current.Message);
+                    resetPrintEvent.Reset();
+                    try
+                    {
+                        printer.ResetPrintingCount();
+                        Count = printer.GetPrintingCount();
+                        printer.SelectMessage(AppConfiguration.Current.Message);
+                    }
+                    catch (Exception ex)
+                    {
+                        logger.Error(ex, ex.Message);
+                    }
                     //resume
                     resetPrintEvent.Set();
                 });
