@@ -44,6 +44,18 @@ namespace WelviVik.Tests
             Assert.True(Task.Run(() => printer.WaitForReady()).Wait(TimeSpan.FromSeconds(15)));
         }
 
+        /// <summary>
+        /// A loopback port with nothing listening on it.
+        /// </summary>
+        private static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
         [Fact]
         public void PrinterSelectsUpdatesCountsAndResets()
         {
@@ -75,10 +87,7 @@ namespace WelviVik.Tests
         [Fact]
         public void ConnectKeepsTryingUntilThePrinterListens()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = FreePort();
             Listener listener = new Listener();
 
             Printer printer = Printer.Connect("127.0.0.1", port, listener);
@@ -96,10 +105,7 @@ namespace WelviVik.Tests
         [Fact]
         public void DisconnectStopsTheConnectRetries()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = FreePort();
             Listener listener = new Listener();
 
             Printer printer = Printer.Connect("127.0.0.1", port, listener);
