@@ -24,7 +24,7 @@ namespace WelviVik.Components
     /// back by each PrinterViewModel.
     /// </summary>
     public class MainViewModel : ViewModelBase,
-        WelviVik.Components.IPrinterViewModelCallback
+        IPrinterViewModelCallback
     {
         public ObservableCollection<object> Printers { get; set; }
         public ObservableCollection<PrinterViewModel> PrintersVM { get; set; }
@@ -52,14 +52,14 @@ namespace WelviVik.Components
         {
             get
             {
-                return new RelayCommand<dynamic> ((dynamic) =>
+                return new RelayCommand<dynamic> ((printerConfig) =>
                 {
                     // A printer is identified by ip plus port; a second entry with both equal is
                     // ignored.
-                    if (PrintersVM.FirstOrDefault(vm => (string)((dynamic)vm.PrinterConfig).ip == (string)dynamic.ip
-                         && (int)((dynamic)vm.PrinterConfig).port == (int)dynamic.port) == null)
+                    if (PrintersVM.FirstOrDefault(vm => (string)((dynamic)vm.PrinterConfig).ip == (string)printerConfig.ip
+                         && (int)((dynamic)vm.PrinterConfig).port == (int)printerConfig.port) == null)
                     {
-                        PrintersVM.Add(new PrinterViewModel(dynamic, this));
+                        PrintersVM.Add(new PrinterViewModel(printerConfig, this));
                     }
                 });
             }
@@ -69,7 +69,7 @@ namespace WelviVik.Components
         {
             get
             {
-                return new GalaSoft.MvvmLight.CommandWpf.RelayCommand(() =>
+                return new RelayCommand(() =>
                 {
                     try
                     {
@@ -266,7 +266,6 @@ namespace WelviVik.Components
                 // One sender loop per printer, each taking lines from the shared queue.
                 Task.Factory.StartNew(new Action<object>((objVm =>
                 {
-                    var vmw = (objVm as PrinterViewModel);
                     while (queue.Count > 0)
                     {
                         if (ct.IsCancellationRequested)
@@ -370,7 +369,7 @@ namespace WelviVik.Components
         {
             get
             {
-                return new GalaSoft.MvvmLight.CommandWpf.RelayCommand(() =>
+                return new RelayCommand(() =>
                 {
                     OpenFileDialog dialog = new OpenFileDialog();
                     dialog.DefaultExt = ".csv";
@@ -412,6 +411,6 @@ namespace WelviVik.Components
 
         }
 
-        static NLog.Logger logger = LogManager.GetCurrentClassLogger();
+        static Logger logger = LogManager.GetCurrentClassLogger();
     }
 }
