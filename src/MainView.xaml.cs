@@ -17,16 +17,16 @@ namespace WelviVik
         {
             InitializeComponent();
 
-            Application.Current.MainWindow.Closing += new CancelEventHandler(MainWindow_Closing1);
+            Application.Current.MainWindow.Closing += MainWindow_Closing;
         }
 
         /// <summary>
         /// Runs as the window closes; only a MainViewModel data context gets RequestClose, and any
         /// other context is ignored.
         /// </summary>
-        private void MainWindow_Closing1(object sender, CancelEventArgs e)
+        private void MainWindow_Closing(object sender, CancelEventArgs e)
         {
-            if (this.DataContext is WelviVik.Components.MainViewModel)
+            if (this.DataContext is MainViewModel)
             {
                 ((MainViewModel)this.DataContext).RequestClose();
             }
