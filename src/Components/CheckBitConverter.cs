@@ -14,8 +14,7 @@ namespace WelviVik.Components
         {
             // Both parameter and value must parse as short, or this throws.
             var check = short.Parse(parameter.ToString());
-            Boolean b = (short.Parse(value.ToString()) & check) == check ? true : false;   
-            return b;
+            return (short.Parse(value.ToString()) & check) == check;
         }
         
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -12,7 +12,7 @@ namespace WelviVik.Components
         /// <summary>
         /// The owner type is Label, not LabelExtension.
         /// </summary>
-        public static readonly DependencyProperty GetShowIfProperty =
+        public static readonly DependencyProperty ShowIfProperty =
             DependencyProperty.RegisterAttached("ShowIf", 
                                                 typeof(int), 
                                                 typeof(Label),
@@ -20,12 +20,12 @@ namespace WelviVik.Components
 
         public static void SetShowIf(UIElement element, int value)
         {
-            element.SetValue(GetShowIfProperty, value);
+            element.SetValue(ShowIfProperty, value);
         }
 
         public static int GetShowIf(UIElement element)
         {
-            return (int)element.GetValue(GetShowIfProperty);
+            return (int)element.GetValue(ShowIfProperty);
         }
     }
 }
