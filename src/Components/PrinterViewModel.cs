@@ -109,8 +109,7 @@ namespace WelviVik.Components
             {
                 // Blocks while a counter reset is in progress, so that data is not sent against a
                 // counter that is being cleared.
-                if (resetPrintEvent != null)
-                    resetPrintEvent.WaitOne();
+                resetPrintEvent.WaitOne();
                         
                 // Waits until the printer reports it is ready before writing the next item.
                 printer.WaitForReady();
